@@ -1,0 +1,14 @@
+using System;
+using Newtonsoft.Json;
+
+namespace PosDesk.Models
+{
+    /// <summary>
+    /// Per-item quantity in one warehouse; Qty is decimal so fractional stock is kept.
+    /// </summary>
+    public sealed class WarehouseItemDto
+    {
+        public Guid ItemId { get; set; }
+        public decimal Qty { get; set; }
+    }
+}
