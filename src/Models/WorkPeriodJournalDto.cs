@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Media.Animation;
 
 namespace PosDesk.Models
 {

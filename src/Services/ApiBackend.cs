@@ -180,10 +180,10 @@ public sealed class ApiBackend : IPosBackend
     }
 
     public async Task<WorkPeriodDto> ClosePeriodAsync(Guid periodId,
-        IEnumerable<(Guid JournalId, decimal Amount)> counts, string note)
+        IEnumerable<(Guid JournalId, decimal Counted)> counts, string note)
     {
         var r = await _api.PostAsync($"WorkPeriod/Close?Lang={L}",
-            new { Id = periodId, Counts = counts.Select(c => new { JournalId = c.JournalId, Amount = c.Amount }).ToList(),
+            new { Id = periodId, Counts = counts.Select(c => new { JournalId = c.JournalId, Amount = c.Counted }).ToList(),
                   Note = note });
         return r.Data.ToObject<WorkPeriodDto>()!;
     }

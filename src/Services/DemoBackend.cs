@@ -173,7 +173,7 @@ public sealed class DemoBackend : IPosBackend
         => Delay<BarcodeHitDto?>(null);
 
     public Task<List<AccountDto>> SearchCustomersAsync(string text) =>
-        Delay(_customers.Where(c => string.IsNullOrWhiteSpace(text) || c.Title.Contains(text.Trim()) || c.Phone.Contains(text.Trim())).ToList());
+        Delay(_customers.Where(c => string.IsNullOrWhiteSpace(text) || c.Title.Contains(text.Trim()) || c.Phone?.Contains(text.Trim()) == true).ToList());
 
     public Task<AccountDto> QuickAddCustomerAsync(string name, string phone)
     {
@@ -205,6 +205,8 @@ public sealed class DemoBackend : IPosBackend
             OpeningCash = openingCash,
             OpenedAt = DateTime.UtcNow,
             UserName = "مدير مالي",
+            SalesCount = 0,
+            RefundsCount = 0,
         };
         return Delay(_period);
     }

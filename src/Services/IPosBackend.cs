@@ -46,7 +46,7 @@ namespace PosDesk.Services
         /// <summary>
         /// Each pair is the counted amount for one journal at close.
         /// </summary>
-        Task<WorkPeriodDto> ClosePeriodAsync(Guid periodId, IEnumerable<(Guid journalId, decimal counted)> counts, string? note);
+        Task<WorkPeriodDto> ClosePeriodAsync(Guid periodId, IEnumerable<(Guid JournalId, decimal Counted)> counts, string? note);
         Task<SaleResult> AddInvoiceAsync(SaleRequest request);
         /// <summary>
         /// Null when no sale matches the number or barcode.
