@@ -147,9 +147,9 @@ public sealed class ApiClient
     private async Task<ApiResponse> SendRawAsync(Func<HttpRequestMessage> create, bool auth = true)
     {
         // Refresh proactively 60 seconds before expiry so a request does not go out with a token
-        // that lapses in flight; MaxValue before sign-in means this never fires until tokens are
-        // applied.
-        if (auth && _refreshToken is not null && DateTime.UtcNow >= _accessExpiresUtc.AddSeconds(-60))
+        // that lapses in flight; the seconds go on the clock, not the expiry, so RestoreSession's
+        // MinValue compares without overflow and refreshes.
+        if (auth && _refreshToken is not null && DateTime.UtcNow.AddSeconds(60) >= _accessExpiresUtc)
             await RefreshAsync(_accessToken);
 
         // Capture the token actually sent, so a 401 refresh can tell whether someone else already
