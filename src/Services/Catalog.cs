@@ -169,7 +169,7 @@ public sealed class Catalog
         return null;
     }
 
-    public IEnumerable<Product> Search(string text, Guid? categoryId)
+    public IEnumerable<Product> Search(string text, Guid? categoryId = null)
     {
         IEnumerable<Product> scope = Products;
         if (categoryId is not null)

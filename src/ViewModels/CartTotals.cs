@@ -16,7 +16,7 @@ public readonly record struct CartTotals(
     decimal Qty)
 {
     /// <summary>Lines/discount %/tax rate/tax id straight off a cart.</summary>
-    public static CartTotals Of(IEnumerable<CartLine> lines, decimal generalDiscountPer) =>
+    public static CartTotals Of(IEnumerable<CartLine> lines, decimal generalDiscountPer = 0) =>
         Of(lines.Select(l =>
             (l.Qty, l.NetPrice, l.DiscountPer, l.TaxRate, l.TaxTypeId)),
             generalDiscountPer);

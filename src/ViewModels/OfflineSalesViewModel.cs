@@ -69,7 +69,7 @@ public sealed partial class OfflineSalesViewModel : ObservableObject, IKeyHandle
     /// </summary>
     [RelayCommand]
     private Task PrintAsync(OfflineSale sale)
-        => sale.Receipt == null ? Task.CompletedTask : _sale.PrintReceiptHereAsync(sale.Receipt, automatic: true);
+        => sale.Receipt == null ? Task.CompletedTask : _sale.PrintReceiptHereAsync(sale.Receipt, reprint: true);
 
     [RelayCommand]
     private void Close() => _sale.CloseDialog();

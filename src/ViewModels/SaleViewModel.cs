@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PosDesk.Helpers;
 using PosDesk.Models;
 
 namespace PosDesk.ViewModels;

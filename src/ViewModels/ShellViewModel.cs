@@ -4,7 +4,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PosDesk.Services;
-using PosDesk.Services.POS;
 
 namespace PosDesk.ViewModels;
 

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PosDesk.Services;
-using PosDesk.Services.POS;
 
 namespace PosDesk.ViewModels;
 

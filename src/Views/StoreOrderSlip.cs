@@ -104,13 +104,13 @@ public static class StoreOrderSlip
     /// Local times pass through unchanged. Utc and Unspecified values are both converted, because
     /// ToLocalTime treats Unspecified as UTC.
     /// </summary>
-    private static DateTime Local(DateTime d) => d.Kind == DateTimeKind.Local ? d : d.ToLocalTime();
+    internal static DateTime Local(DateTime d) => d.Kind == DateTimeKind.Local ? d : d.ToLocalTime();
 
     /// <summary>
     /// TextAlignment.Left means the start edge, so under right-to-left flow the text sits on the
     /// right.
     /// </summary>
-    private static void TextElement(Panel p, string text, double size, FontWeight weight,
+    internal static void TextElement(Panel p, string text, double size, FontWeight weight,
         bool center = false, bool ltr = false)
         => p.Children.Add(new TextBlock
         {
@@ -125,7 +125,7 @@ public static class StoreOrderSlip
     /// Label and value share one grid cell. The label starts at the right edge and the value is
     /// pushed to the opposite edge because HorizontalAlignment is mirrored.
     /// </summary>
-    private static void Row(Panel p, string label, string value, bool ltr = false, bool bold = false)
+    internal static void Row(Panel p, string label, string value, bool ltr = false, bool bold = false)
     {
         var g = new Grid { Margin = new Thickness(0, 2, 0, 2) };
         g.Children.Add(new TextBlock { Text = label, FontSize = 21, Foreground = Brushes.Black });
@@ -138,7 +138,7 @@ public static class StoreOrderSlip
         p.Children.Add(g);
     }
 
-    private static void Line(Panel p) => p.Children.Add(new Border
+    internal static void Line(Panel p) => p.Children.Add(new Border
     {
         Height = 2, Background = Brushes.Black, Margin = new Thickness(0, 6, 0, 6)
     });
