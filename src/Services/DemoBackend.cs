@@ -228,8 +228,7 @@ public sealed class DemoBackend : IPosBackend
 
     public Task<SaleResult> AddInvoiceAsync(SaleRequest request)
     {
-        // Every invoice kind needs an open period. The null check below can never fail after this
-        // guard.
+        // Every invoice kind needs an open period.
         if (_period == null)
             throw new ApiException("افتح فترة عمل قبل البيع.");
 
@@ -285,7 +284,6 @@ public sealed class DemoBackend : IPosBackend
         if (request.Kind == "Sale")
             _saved[num] = saved;
 
-        if (_period != null) _period.SalesCount = _period.SalesCount + 1;
         return Delay(new SaleResult { Saved = saved });
     }
 

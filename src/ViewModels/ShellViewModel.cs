@@ -84,6 +84,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // The page switches only after the backend sign-out completes; if that call throws, the
         // sale screen stays.
         await Backend.SignOutAsync();
+        OfflineSession = null;
         Current = new LoginViewModel(this);
     }
 }

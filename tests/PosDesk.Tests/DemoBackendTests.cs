@@ -6,7 +6,7 @@ namespace PosDesk.Tests;
 public class DemoBackendTests
 {
     [Fact]
-    public async Task A_sale_needs_an_open_period_then_cuts_stock_counts_and_is_found_for_refund()
+    public async Task A_sale_needs_an_open_period_then_cuts_stock_and_is_found_for_refund()
     {
         IPosBackend demo = new DemoBackend();
         var wh = Guid.NewGuid();
@@ -19,7 +19,8 @@ public class DemoBackendTests
         var num = (await demo.AddInvoiceAsync(sale)).Saved.Invoice.Num;
 
         Assert.Equal(before.Qty - 2, (await demo.GetStockAsync(wh)).Single(s => s.ItemId == piece.ItemId).Qty);
-        Assert.Equal(1, (await demo.GetCurrentPeriodAsync()).Period!.SalesCount);
+        // The sale screen counts on the period it shares with the demo, so the demo must not count too.
+        Assert.Equal(0, (await demo.GetCurrentPeriodAsync()).Period!.SalesCount);
         var found = await demo.GetSaleForRefundAsync($" {num} ");
         Assert.Equal((23m, piece.Id), (found!.Invoice.GrandTotal, Assert.Single(found.Invoice.InvoiceItems).ItemUnitId));
     }
