@@ -198,7 +198,8 @@ public static class ErpApi
             return Ok(PeriodJson(p, rows));
         });
 
-        // Totals as the till computes them: VAT per tax type and the net each to 3 places, the total to 2.
+        // Totals as the till's CartTotals.Of computes them: the net to 3 places away from zero, each tax type's VAT to 3 places
+        // with Math.Round's default (a half goes to even), and the total their sum, not rounded to 2 places.
         api.MapPost("Invoice/Add", async (HttpContext c) =>
         {
             var r = JsonSerializer.Deserialize<NewRecord>((await c.Request.ReadFormAsync())["NewRecord"].ToString(), JsonSerializerOptions.Web)!;
@@ -229,8 +230,8 @@ public static class ErpApi
                 - s.Invoices.Where(i => i.Refund == original.Id).SelectMany(i => i.Lines).Where(o => o.Unit == u).Sum(o => o.Qty);
             if (refund && inv.Lines.Any(l => l.Qty > Refundable(l.Unit)))
                 return Fail("Refund quantity exceeds the sold quantity / كمية المرتجع أكبر من الكمية المباعة");
-            inv.Tax = inv.Lines.GroupBy(l => l.TaxId).Sum(g => Math.Round(g.Sum(l => l.Total * l.TaxPer / 100), 3, MidpointRounding.AwayFromZero));
-            inv.Grand = Math.Round(Math.Round(inv.Lines.Sum(l => l.Total), 3, MidpointRounding.AwayFromZero) + inv.Tax, 2, MidpointRounding.AwayFromZero);
+            inv.Tax = inv.Lines.GroupBy(l => l.TaxId).Sum(g => Math.Round(g.Sum(l => l.Total * l.TaxPer / 100), 3));
+            inv.Grand = Math.Round(inv.Lines.Sum(l => l.Total), 3, MidpointRounding.AwayFromZero) + inv.Tax;
             foreach (var l in inv.Lines) s.AdjustStock(inv.Warehouse, l.Unit.Item, (refund ? 1 : -1) * l.Qty * l.Unit.Pcs);
             s.Invoices.Add(inv);
             return Ok(Saved(inv));

@@ -68,22 +68,23 @@ public class ApiTests
     }
 
     [Fact]
-    public async Task Sale_total_is_the_carts_payable_and_a_resend_returns_the_saved_invoice()
+    public async Task Sale_is_saved_with_the_carts_grand_total_and_tax_fully_paid_and_a_resend_returns_it()
     {
         await using var erp = await Erp.StartAsync();
         var (b, _) = await erp.SignInAsync();
         await b.OpenPeriodAsync(0, erp.Cash, null);
-        var (request, totals) = erp.Sale(await erp.CatalogAsync(b), 5, (Milk, 3, 10), (MilkCarton, 1, 0), (Water, 7, 0), (Gift, 1, 0));
+        // Net 17.83, so the VAT is 2.6745: a half at the third place.
+        var (request, totals) = erp.Sale(await erp.CatalogAsync(b), 0, (Milk, 2, 50), (Water, 9, 0), (Gift, 1, 0));
 
         var saved = await b.AddInvoiceAsync(request);
         var again = await b.AddInvoiceAsync(request);
 
-        Assert.Equal(totals.Payable, saved.Saved.Invoice.GrandTotal);
+        Assert.Equal((totals.Grand, totals.Tax, 0m), (saved.Saved.Invoice.GrandTotal, saved.Saved.Invoice.Tax, saved.Saved.Invoice.Remaining));
         Assert.False(saved.AlreadySaved);
         Assert.True(again.AlreadySaved);
         Assert.Equal(saved.Saved.Invoice.Id, again.Saved.Invoice.Id);
         Assert.Single(erp.State.Invoices);
-        Assert.Equal(48 - 3 - 12, (await b.GetStockAsync(erp.Main)).Single(s => s.ItemId == erp.State.Items[0].Id).Qty);
+        Assert.Equal(48 - 2, (await b.GetStockAsync(erp.Main)).Single(s => s.ItemId == erp.State.Items[0].Id).Qty);
     }
 
     [Fact]
