@@ -16,6 +16,7 @@ public sealed partial class RefundViewModel : ObservableObject, IKeyHandler
     private readonly SaleViewModel _sale;
     // One reference for every try from this dialog, so a retry cannot refund twice.
     private readonly string _reference = SaleViewModel.NewReference();
+    private CartTotals _totals;
 
     [ObservableProperty] private string _entry = "";
     [ObservableProperty] private InvoiceDto? _invoice;
@@ -52,9 +53,13 @@ public sealed partial class RefundViewModel : ObservableObject, IKeyHandler
         Recalc();
     }
 
-    private void Recalc() => Amount = CartTotals.Of(
-        Lines.Where(l => l.Qty > 0).Select(l => (l.Qty, l.Item.PriceOut, l.Item.DiscountPer, l.Item.TaxPer, l.Item.TaxTypeId)),
-        Invoice?.GeneralDiscountPer ?? 0).Payable;
+    private void Recalc()
+    {
+        _totals = CartTotals.Of(
+            Lines.Where(l => l.Qty > 0).Select(l => (l.Qty, l.Item.PriceOut, l.Item.DiscountPer, l.Item.TaxPer, l.Item.TaxTypeId)),
+            Invoice?.GeneralDiscountPer ?? 0);
+        Amount = _totals.Payable;
+    }
 
     [RelayCommand]
     private async Task FindAsync()
@@ -95,6 +100,9 @@ public sealed partial class RefundViewModel : ObservableObject, IKeyHandler
         IsBusy = true;
         Error = null;
         var amount = Amount;
+        // Booked at the 3-place grand total, as a sale's payments are; the cashier hands back the payable.
+        List<JournalAmountDto> payments = [new() { Id = Journal.Id, Title = Journal.DisplayTitle, Amount = amount }];
+        CartTotals.BookExactly(payments, _totals);
         try
         {
             var result = await _sale.Backend.AddInvoiceAsync(new SaleRequest
@@ -113,7 +121,7 @@ public sealed partial class RefundViewModel : ObservableObject, IKeyHandler
                     NetPrice = l.Item.PriceOut,
                     DiscountPer = l.Item.DiscountPer,
                 }).ToList(),
-                Payments = [new JournalAmountDto { Id = Journal.Id, Title = Journal.DisplayTitle, Amount = amount }],
+                Payments = payments,
             });
             _sale.RefundSaved(result, amount);
             _sale.CloseDialog();
