@@ -122,9 +122,9 @@ public sealed class ApiClient
     public async Task<byte[]> DownloadAsync(string url)
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
-        // The bearer token is attached only for absolute URLs on the API host, so exported files
-        // hosted elsewhere never receive it; relative URLs are sent without it.
-        if (_accessToken is not null && Uri.TryCreate(url, UriKind.Absolute, out var abs)
+        // The bearer token is attached only for URLs on the API host, relative ones resolved
+        // against it, so exported files hosted elsewhere never receive it.
+        if (_accessToken is not null && Uri.TryCreate(_http.BaseAddress, url, out var abs)
             && abs.Host == _http.BaseAddress!.Host)
         {
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
@@ -249,9 +249,12 @@ public sealed class ApiClient
                 return true;
             }
 
+            // A server or gateway error is no rejection, so it keeps the token for a later call, as
+            // network or parse failures do.
+            if ((int)res.StatusCode >= 500) return false;
+
             // The server rejected the refresh token, so the session is gone; listeners are told to
-            // drop the stored token. Network or parse failures return false without clearing it,
-            // so a later call can try again.
+            // drop the stored token.
             _refreshToken = null;
             RefreshTokenChanged?.Invoke(null);
             return false;

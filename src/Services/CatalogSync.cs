@@ -99,10 +99,10 @@ public sealed class CatalogSync
                 {
                     ct.ThrowIfCancellationRequested();
                     var p = await _backend.SyncStockAsync(w, since, PageSize);
-                    // The stored version is never below 1, even when the server returns Next = 0,
-                    // so a completed stock pass is recorded as having run even when a page was
-                    // empty.
-                    _store.UpsertStock(w, p.Rows, Math.Max(p.Next, 1UL));
+                    // The stored version is never below 1 nor below since, even when the server
+                    // returns Next = 0, so a completed stock pass is recorded as having run even
+                    // when a page was empty, and keeps its progress.
+                    _store.UpsertStock(w, p.Rows, Math.Max(Math.Max(p.Next, since), 1UL));
                     stock += p.Rows.Count;
                     if (!p.More || p.Next <= since) break;
                     since = p.Next;

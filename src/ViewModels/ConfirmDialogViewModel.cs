@@ -48,7 +48,7 @@ public sealed partial class ConfirmDialogViewModel : ObservableObject, IKeyHandl
     public bool HandleKey(Key key, ModifierKeys mods)
     {
         if (key == Key.Escape) { No(); return true; }
-        if (key == Key.Enter) { YesAsync(); return true; }
+        if (key == Key.Enter) { YesCommand.Execute(null); return true; }
         return false;
     }
 }

@@ -627,6 +627,7 @@ public sealed partial class SaleViewModel : ObservableObject
         {
             if (announce)
                 Notify("انتهت الجلسة، سجّل الدخول مرة أخرى", ToastKind.Error);
+            return;
         }
         catch (Exception ex)
         {

@@ -121,7 +121,7 @@ public static class ErpApi
         {
             var all = rows.Where(r => r.V > since).OrderBy(r => r.V).ToList();
             var page = all.Take(take).ToList();
-            return Ok(new { Next = page.Count > 0 ? page[^1].V : since, More = all.Count > take, Rows = page.Select(json) });
+            return Ok(new { Next = page.Count > 0 ? page[^1].V : 0UL, More = all.Count > take, Rows = page.Select(json) });
         }
 
         var api = app.MapGroup("/api");

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Builder;
 using PosDesk.Models;
 using PosDesk.Services;
 
@@ -63,7 +64,7 @@ public class ApiTests
 
         erp.State.Units.RemoveAll(u => u.Bc == MilkCarton);
         var third = await sync.SyncAsync(branch, true);
-        Assert.Equal(1, third.Removed);
+        Assert.Equal((1, 0), (third.Removed, third.Stock));
         Assert.Null(Erp.Load(store, branch).FindBarcode(MilkCarton));
     }
 
@@ -167,9 +168,11 @@ public class ApiTests
 
         var file = Assert.Single(await b.PrintInvoiceAsync(sale.Saved.Invoice.Id));
         var pdf = await b.DownloadAsync(file.FileUrl!);
+        var relative = await b.DownloadAsync($"Invoice/File?Id={sale.Saved.Invoice.Id}");
 
         Assert.Equal(session.User.TicketPrinter?.Name, file.Printer.Name);
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(pdf));
+        Assert.Equal(pdf, relative);
     }
 
     [Fact]
@@ -179,6 +182,18 @@ public class ApiTests
         var (b, _) = await erp.SignInAsync();
         await Task.Delay(1100);
 
+        Assert.Equal(2, (await b.GetWarehousesAsync()).Count);
+
+        // A gateway error on the refresh is no rejection: the session lives on once the server is back.
+        await Task.Delay(1100);
+        await erp.StopAsync();
+        await using (var gateway = WebApplication.Create(["--urls", erp.Url, "--hostBuilder:reloadConfigOnChange=false"]))
+        {
+            gateway.Run(c => { c.Response.StatusCode = 503; return Task.CompletedTask; });
+            await gateway.StartAsync();
+            await Assert.ThrowsAsync<NetworkException>(() => b.GetWarehousesAsync());
+        }
+        await erp.RestartAsync();
         Assert.Equal(2, (await b.GetWarehousesAsync()).Count);
 
         erp.State.RefreshTokens.Clear();
