@@ -1,7 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.Windows;
-using Newtonsoft.Json;
 
 namespace PosDesk.Models
 {

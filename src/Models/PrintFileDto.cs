@@ -1,7 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Windows;
-using Newtonsoft.Json;
-
 namespace PosDesk.Models
 {
     /// <summary>

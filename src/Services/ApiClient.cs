@@ -3,8 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using PosDesk.Models;
 
 namespace PosDesk.Services;
 

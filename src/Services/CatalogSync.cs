@@ -1,5 +1,3 @@
-using PosDesk.Models;
-
 namespace PosDesk.Services;
 
 /// <summary>

@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Threading.Tasks;
-using Microsoft.Win32;
 using PosDesk.Models;
 
 namespace PosDesk.Services

@@ -1,6 +1,3 @@
-using System.Security.AccessControl;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PosDesk.Models;
 using PosDesk.Services;
 
 namespace PosDesk.ViewModels;

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.CodeDom.Compiler;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
 using System.Windows.Threading;

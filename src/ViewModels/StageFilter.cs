@@ -1,7 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using PosDesk.Services;
-
 namespace PosDesk.ViewModels;
 
 /// <summary>A stage filter chip.</summary>
