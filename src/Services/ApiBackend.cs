@@ -12,7 +12,7 @@ namespace PosDesk.Services;
 /// its saved refresh token.
 public sealed class ApiBackend : IPosBackend
 {
-    const string L = "ar";                                    // POS has one Arabic UI
+    const string L = ApiClient.Lang;                          // POS has one Arabic UI
     readonly ApiClient _api;
     Guid _userId;
 

@@ -78,7 +78,7 @@ public sealed class CatalogSync
                 var local = _store.UnitIdsHash();
                 // The full unit id list is downloaded only when the count or the hash differs from
                 // the local set.
-                if (h.Count != local.Item1 || h.Hash != local.Item2)
+                if (h.Count != local.Count || h.Hash != local.Hash)
                 {
                     var ids = await _backend.SyncUnitIdsAsync();
                     removed = _store.KeepOnlyUnits(ids);

@@ -255,7 +255,7 @@ public sealed class DemoBackend : IPosBackend
                 QtyOut = l.Qty,
                 PriceOut = l.NetPrice,
                 DiscountPer = l.DiscountPer,
-                TaxPer = 15m,
+                TaxPer = Vat.Percentage,
                 ItemUnit = u,
             };
         }).ToList();
@@ -271,8 +271,8 @@ public sealed class DemoBackend : IPosBackend
                 Id = Guid.NewGuid(),
                 Num = num,
                 Kind = request.Kind,
-                GrandTotal = Pricing.Round(total * (1 + 15m / 100m), 2),
-                Tax = Pricing.Round(total * 15m / 100m, 2),
+                GrandTotal = Pricing.Round(total * (1 + Vat.Percentage / 100m), 2),
+                Tax = Pricing.Round(total * Vat.Percentage / 100m, 2),
                 CreatedDate = DateTime.UtcNow,
                 InvoiceItems = items,
                 GeneralDiscountPer = request.GeneralDiscountPer,

@@ -25,20 +25,19 @@ public readonly record struct CartTotals(
         IEnumerable<(decimal Qty, decimal Net, decimal DiscPer, decimal TaxRate, Guid TaxId)> lines,
         decimal generalDiscountPer)
     {
-        decimal gross = 0, discount = 0, tax = 0, qty = 0;
+        decimal gross = 0, discount = 0, net = 0, qty = 0;
         var taxBuckets = new Dictionary<Guid, decimal>();
 
         foreach (var l in lines)
         {
-            var gross1 = l.Qty * l.Net;
+            var lineGross = l.Qty * l.Net;
             // Both discounts multiply rather than add: 10% on the line and 5% general leave 0.9 ×
             // 0.95 = 0.855 of gross, i.e. 14.5% off.
-            var discounted = gross1 * (1 - l.DiscPer / 100m) * (1 - generalDiscountPer / 100m);
-            gross += gross1;
-            discount += gross1 - discounted;
-            // Despite its name, tax sums the discounted net; actual tax goes into the per-id
-            // buckets.
-            tax += discounted;
+            var discounted = lineGross * (1 - l.DiscPer / 100m) * (1 - generalDiscountPer / 100m);
+            gross += lineGross;
+            discount += lineGross - discounted;
+            // The tax itself goes into the per-id buckets.
+            net += discounted;
             qty += l.Qty;
             // Each tax id's tax stays unrounded until all lines are added, so rounding happens
             // once per bucket, not per line.
@@ -47,7 +46,7 @@ public readonly record struct CartTotals(
         }
 
         var taxTotal = taxBuckets.Values.Sum(t => Math.Round(t, 3));
-        var grand = Pricing.Round(tax, 3) + taxTotal;
+        var grand = Pricing.Round(net, 3) + taxTotal;
         return new CartTotals(gross, discount, taxTotal, grand, Pricing.Round(grand, 2), qty);
     }
 

@@ -463,14 +463,14 @@ public sealed partial class SaleViewModel : ObservableObject
     /// </summary>
     private async Task LoadCatalogAsync(List<string> failed)
     {
-        var apiOnly = Session.User.Store?.Organization?.Id is { } org && org != Guid.Empty
+        var scopeId = Session.User.Store?.Organization?.Id is { } org && org != Guid.Empty
             ? org
             : (Session.User.Store?.Id ?? Guid.Empty);
         CatalogStore? store = null;
         try
         {
             if (!IsDemo)
-                store = CatalogStore.Open(CatalogStore.PathFor(Backend.ServerKey, apiOnly));
+                store = CatalogStore.Open(CatalogStore.PathFor(Backend.ServerKey, scopeId));
         }
         catch (Exception ex)
         {
