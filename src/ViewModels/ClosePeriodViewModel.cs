@@ -139,7 +139,7 @@ public sealed partial class ClosePeriodViewModel : ObservableObject, IKeyHandler
         // Enter continues with whatever the dialog's current view offers.
         if (key == Key.Return && !Done)
         {
-            CloseAsync();
+            _ = CloseAsync();
             return true;
         }
         if (key == Key.Return && Done)

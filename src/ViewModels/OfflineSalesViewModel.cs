@@ -78,7 +78,7 @@ public sealed partial class OfflineSalesViewModel : ObservableObject, IKeyHandle
     {
         if (key == Key.Escape) { Close(); return true; }
         // The upload is not awaited; errors stay inside the returned task.
-        if (key == Key.Enter) { UploadAsync(); return true; }
+        if (key == Key.Enter) { _ = UploadAsync(); return true; }
         return false;
     }
 }
